@@ -1,0 +1,11 @@
+namespace Autoupdate
+{
+    /// <summary>
+    /// Action.
+    /// </summary>
+    public delegate void Action();
+    /// <summary>
+    /// Invoke delegate.
+    /// </summary>
+    internal delegate void BeginInvokeDelegate();
+}
