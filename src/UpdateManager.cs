@@ -15,7 +15,7 @@ namespace Autoupdate
 
         /// <summary>
         /// Position of the current file in n_Files. All handlers read n_Files[index]. It advances
-        /// only after a download that was not cancelled.
+        /// only after a download that was neither cancelled nor failed.
         /// </summary>
         private int index = 0;
         private List<FileCheckSum> n_Files;
@@ -202,6 +202,16 @@ namespace Autoupdate
                 {
                     Stopped.Invoke(this, EventArgs.Empty);
                 }
+            }
+            else if (e.Error != null)
+            {
+                // A download that met an error fails like StartUpdate(FileCheckSum) does: the
+                // remaining files are not fetched.
+                if (UpdateFileFail != null)
+                {
+                    UpdateFileFail.Invoke(this, new UpdateFileEventArgs(n_Files[index].Path, 0));
+                }
+                Console.WriteLine(e.Error.Message);
             }
             else
             {
