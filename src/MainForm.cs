@@ -87,7 +87,8 @@ namespace Autoupdate
         #endregion
 
         #region Update events.
-        // UpdateManager raises these off the UI thread, so each one marshals with BeginInvoke.
+        // UpdateManager raises these off the UI thread, so each one that touches a control
+        // marshals with BeginInvoke.
         private void n_Manager_BeginUpdate(object sender, EventArgs e)
         {
             BeginInvoke(new BeginInvokeDelegate(delegate
