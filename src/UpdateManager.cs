@@ -14,7 +14,7 @@ namespace Autoupdate
         #region Fileds.
 
         /// <summary>
-        /// Position of the current file in n_Files. All handlers read n_Files[index]. It advances
+        /// Position of the current file in n_Files, read by the completion handler. It advances
         /// only after a download that was neither cancelled nor failed.
         /// </summary>
         private int index = 0;
@@ -116,8 +116,11 @@ namespace Autoupdate
         public void StopAsync()
         {
             // Cancels only the current file. The completion handler then raises Stopped and leaves
-            // index on that file.
-            webUpdate.CancelAsync();
+            // index on that file. Before the first download there is nothing to cancel.
+            if (webUpdate != null)
+            {
+                webUpdate.CancelAsync();
+            }
         }
 
         private void StartUpdate()
@@ -169,8 +172,8 @@ namespace Autoupdate
                 webUpdate.DownloadProgressChanged += new DownloadProgressChangedEventHandler(webUpdate_DownloadProgressChanged);
                 webUpdate.DownloadFileCompleted += new AsyncCompletedEventHandler(webUpdate_DownloadFileCompleted);
                 // Returns at once. The next file is started from DownloadFileCompleted, not from
-                // here.
-                webUpdate.DownloadFileAsync(new Uri(sLink), fileName);
+                // here. The file goes with each event, as progress can come in after index moved on.
+                webUpdate.DownloadFileAsync(new Uri(sLink), fileName, file);
             }
             catch (Exception e)
             {
@@ -196,6 +199,7 @@ namespace Autoupdate
 
         private void webUpdate_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Cancelled)
             {
                 if (Stopped != null)
@@ -231,7 +235,7 @@ namespace Autoupdate
             if (ProcessUpdateFileChanged != null)
             {
                 // Size can be -1 when the length is unknown.
-                ProcessUpdateFileChanged.Invoke(this, new UpdateFileEventArgs(n_Files[index].Path, e.TotalBytesToReceive, e.BytesReceived, e.ProgressPercentage));
+                ProcessUpdateFileChanged.Invoke(this, new UpdateFileEventArgs(((FileCheckSum)e.UserState).Path, e.TotalBytesToReceive, e.BytesReceived, e.ProgressPercentage));
             }
             if (ProcessUpdateChanged != null)
             {

@@ -118,12 +118,14 @@ namespace Autoupdate.Tests
             List<string> completedFiles = new List<string>();
             // Progress is raised on pool threads, so the last of it can come after UpdateCompleted.
             List<string> fullProgress = new List<string>();
+            bool wrongFile = false;
             ManualResetEvent bothFull = new ManualResetEvent(false);
             ManualResetEvent completed = new ManualResetEvent(false);
             manager.ProcessUpdateFileChanged += delegate(object sender, UpdateFileEventArgs e)
             {
                 lock (fullProgress)
                 {
+                    if (e.Size != n_Content[e.Name].Length) { wrongFile = true; }
                     if (e.ProgressPercentage == 100 && e.ReceiveSize == e.Size && !fullProgress.Contains(e.Name)) { fullProgress.Add(e.Name); }
                     if (fullProgress.Count == 2) { bothFull.Set(); }
                 }
@@ -141,6 +143,7 @@ namespace Autoupdate.Tests
                 Assert.Equal(n_Content[file.Link], File.ReadAllBytes(Path.Combine("autoupdate", file.Path)));
             }
             Assert.Equal(new[] { config.Files[0].Path, config.Files[1].Path }, completedFiles);
+            Assert.False(wrongFile);
         }
 
         [Fact]
@@ -157,6 +160,8 @@ namespace Autoupdate.Tests
             manager.Stopped += delegate { stopped.Set(); };
             manager.UpdateCompleted += delegate { completed.Set(); };
 
+            // Before the first download there is nothing to stop.
+            manager.StopAsync();
             manager.StartAsync();
             Assert.True(progress.WaitOne(Wait));
             manager.StopAsync();
