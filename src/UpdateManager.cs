@@ -128,8 +128,7 @@ namespace Autoupdate
             // An empty list raises UpdateCompleted at once.
             if (index < n_Files.Count)
             {
-                FileCheckSum file = n_Files[index];
-                StartUpdate(file);
+                StartUpdate(n_Files[index]);
             }
             else
             {
@@ -179,8 +178,7 @@ namespace Autoupdate
             {
                 if (UpdateFileFail != null)
                 {
-                    UpdateFileEventArgs args = new UpdateFileEventArgs(file.Path, 0);
-                    UpdateFileFail.Invoke(this, args);
+                    UpdateFileFail.Invoke(this, new UpdateFileEventArgs(file.Path, 0));
                 }
                 Console.WriteLine(e.Message);
             }
@@ -221,9 +219,7 @@ namespace Autoupdate
             {
                 if (UpdateFileCompleted != null)
                 {
-                    FileCheckSum file = n_Files[index];
-                    UpdateFileEventArgs args = new UpdateFileEventArgs(file.Path, 0);
-                    UpdateFileCompleted.Invoke(this, args);
+                    UpdateFileCompleted.Invoke(this, new UpdateFileEventArgs(n_Files[index].Path, 0));
                 }
                 index++;
                 StartUpdate();
